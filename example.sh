@@ -8,7 +8,7 @@ dotnet build "$root/examples" -v quiet -nologo
 export SERIAL_LINE_DIR=$(mktemp -d)
 cd "$SERIAL_LINE_DIR"
 python3 "$root/stubs/device.py" "$1" "$2" "$3" 3 &
-trap 'kill $!; wait; rm -rf "$SERIAL_LINE_DIR"' EXIT
+trap 'kill $!; rm -rf "$SERIAL_LINE_DIR"' EXIT
 until [ -L COM3 ]; do sleep 0.1; done
 case "$1" in rtu|ascii) search=mbx ;; *) search=dhx ;; esac
 LD_PRELOAD="$root/stubs/serialline.so" mono "$root/examples/bin/Debug/net48/Example.exe" $search 3

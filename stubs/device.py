@@ -11,7 +11,6 @@ a DF1 full-duplex device using that error check: it answers a frame DLE STX data
 DLE ACK when the check is valid, DLE NAK otherwise. Anything else gets no answer."""
 import os
 import pty
-import signal
 import sys
 import termios
 import tty
@@ -82,16 +81,12 @@ def main():
     if os.path.lexists(link):
         os.remove(link)
     os.symlink(name, link)
-    signal.signal(signal.SIGTERM, lambda *args: sys.exit(0))
     print('ready', flush=True)
-    try:
-        while True:
-            request = os.read(master, 4096)
-            reply = answer(request, protocol) if line_settings(line) == own else None
-            if reply:
-                os.write(master, reply)
-    finally:
-        os.remove(link)
+    while True:
+        request = os.read(master, 4096)
+        reply = answer(request, protocol) if line_settings(line) == own else None
+        if reply:
+            os.write(master, reply)
 
 
 if __name__ == '__main__':
