@@ -36,6 +36,7 @@ namespace ValdaTia
         private System.Threading.ManualResetEvent TimeoutEvent;
         private System.Threading.ManualResetEvent CompleteEvent;
         private System.Threading.ManualResetEvent CancelEvent;
+        private System.Threading.ManualResetEvent CloseEvent;
 
         private System.IO.Ports.SerialPort serial;
         private WaitHandle[] WaitHandles;
@@ -168,6 +169,7 @@ namespace ValdaTia
             TimeoutEvent = new ManualResetEvent(false);
             CompleteEvent = new ManualResetEvent(false);
             CancelEvent = new ManualResetEvent(false);
+            CloseEvent = new ManualResetEvent(false);
             WaitHandles = new WaitHandle[] { TimeoutEvent, CompleteEvent };
             serial = new SerialPort();
             try
@@ -287,8 +289,9 @@ namespace ValdaTia
 
         /// <summary>
         /// Starts the worker thread, then shows the progress form modally on the given parent
-        /// window. The form is handed CompleteEvent and CancelEvent, so it closes when the search
-        /// ends and signals CancelEvent if the user cancels. Returns whether any probe got a reply.
+        /// window. The form is handed CloseEvent, which the worker sets only once it has ended (not
+        /// CompleteEvent, which also ends each answered probe), so it closes when the search ends,
+        /// and CancelEvent, which it signals if the user cancels. Returns whether any probe got a reply.
         /// </summary>
         public bool CheckMBXPortSettings(List<byte[]> RTUbytesToWrite, List<string> RTUMessages,List<byte[]> ASCIIbytesToWrite, List<string> ASCIIMessages)
         {
@@ -297,6 +300,7 @@ namespace ValdaTia
             receivedChars = null;
             MBXDetect Detect = new MBXDetect(RTUbytesToWrite, RTUMessages, ASCIIbytesToWrite, ASCIIMessages);
             CompleteEvent.Reset();
+            CloseEvent.Reset();
             TimeoutEvent.Reset();
             CheckPortSettingsThread = new Thread(CheckMBXPortSettingsMethod);
             Success = false;
@@ -304,7 +308,7 @@ namespace ValdaTia
 
             CheckPortSettingsThread.Start(Detect);
 
-            MBXform.CloseEvent = CompleteEvent;
+            MBXform.CloseEvent = CloseEvent;
             MBXform.CancelEvent = CancelEvent;
             MBXform.Start();
             MBXform.ShowDialog(nw);
@@ -342,10 +346,11 @@ namespace ValdaTia
                     }
                 }
             }
-            // Set when the worker ends, whatever the result, so the form closes and the caller's
-            // wait returns. The timer is then stopped so a pending timeout cannot fire afterwards.
+            // Set when the worker ends, whatever the result, so the caller's wait returns. The timer
+            // is then stopped so a pending timeout cannot fire afterwards, and the form closes.
             CompleteEvent.Set();
             timer.Change(Timeout.Infinite, 0);
+            CloseEvent.Set();
         }
 
         private void CheckMBX(Object Data, ref int NumTestsRan)
@@ -476,6 +481,7 @@ namespace ValdaTia
              
             MessagesToDisplay = Messages;
             CompleteEvent.Reset();
+            CloseEvent.Reset();
             TimeoutEvent.Reset();
             CheckPortSettingsThread = new Thread(CheckDHXPortSettingsMethod);
             Success = false;
@@ -483,7 +489,7 @@ namespace ValdaTia
             
             CheckPortSettingsThread.Start(Detect);
             
-            DHXform.CloseEvent = CompleteEvent;
+            DHXform.CloseEvent = CloseEvent;
             DHXform.CancelEvent = CancelEvent;
             DHXform.Start();
             DHXform.ShowDialog(nw);
@@ -617,6 +623,7 @@ namespace ValdaTia
             serial.DiscardOutBuffer();
             CompleteEvent.Set();
             timer.Change(Timeout.Infinite, 0);
+            CloseEvent.Set();
         }
 
         //sends either the CRC or BCC message
