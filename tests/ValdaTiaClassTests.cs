@@ -79,7 +79,7 @@ namespace ValdaTia.Tests
                 {
                     foreach (Form form in new ArrayList(Application.OpenForms))
                     {
-                        if (match(form) && form.IsHandleCreated)
+                        if (match(form) && form.IsHandleCreated && form.Visible)
                         {
                             form.BeginInvoke((MethodInvoker)(() => action(form)));
                             return;
