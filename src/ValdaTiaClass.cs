@@ -194,8 +194,6 @@ namespace ValdaTia
             serial.WriteTimeout = 50;
             serial.DtrEnable = true;
             serial.RtsEnable = true;
-            serial.DataReceived += new SerialDataReceivedEventHandler(Serial_DataReceived);
-            serial.ErrorReceived += new SerialErrorReceivedEventHandler(Serial_ErrorReceived);
             // Wraps the caller's raw window handle so it can be passed to ShowDialog as the owner
             // of the progress forms.
             nw = new MyNativeWindow(Parent);
@@ -208,6 +206,9 @@ namespace ValdaTia
             try
             {
                 serial.Open();
+                // Hooked on each open, as CloseSerialPort unhooks them.
+                serial.DataReceived += new SerialDataReceivedEventHandler(Serial_DataReceived);
+                serial.ErrorReceived += new SerialErrorReceivedEventHandler(Serial_ErrorReceived);
                 serial.DiscardInBuffer();
                 serial.DiscardOutBuffer();
             }
@@ -291,7 +292,8 @@ namespace ValdaTia
         /// Starts the worker thread, then shows the progress form modally on the given parent
         /// window. The form is handed CloseEvent, which the worker sets only once it has ended (not
         /// CompleteEvent, which also ends each answered probe), so it closes when the search ends,
-        /// and CancelEvent, which it signals if the user cancels. Returns whether any probe got a reply.
+        /// and CancelEvent, which it signals if the user cancels. A cancel, or the DHX state, left
+        /// from an earlier search is cleared first. Returns whether any probe got a reply.
         /// </summary>
         public bool CheckMBXPortSettings(List<byte[]> RTUbytesToWrite, List<string> RTUMessages,List<byte[]> ASCIIbytesToWrite, List<string> ASCIIMessages)
         {
@@ -299,6 +301,9 @@ namespace ValdaTia
             
             receivedChars = null;
             MBXDetect Detect = new MBXDetect(RTUbytesToWrite, RTUMessages, ASCIIbytesToWrite, ASCIIMessages);
+            CheckDHX = false;
+            cancel = false;
+            CancelEvent.Reset();
             CompleteEvent.Reset();
             CloseEvent.Reset();
             TimeoutEvent.Reset();
@@ -312,9 +317,9 @@ namespace ValdaTia
             MBXform.CancelEvent = CancelEvent;
             MBXform.Start();
             MBXform.ShowDialog(nw);
-            // Called after the dialog closes. This wait blocks until the worker has set
-            // CompleteEvent.
-            CompleteEvent.WaitOne();
+            // Called after the dialog closes, which a cancel does before the worker ends. This
+            // wait blocks until the worker has set CloseEvent.
+            CloseEvent.WaitOne();
             settingsAccepted = MBXform.SettingsAccepted;
 
             return Success;
@@ -476,6 +481,9 @@ namespace ValdaTia
         public bool CheckDHXPortSettings(List<byte[]> BytesToWrite, List<string> Messages, byte[] BCCMessage, byte[] CRCMessage)
         {
             CheckDHX = true;
+            CheckingErrorMode = false;
+            cancel = false;
+            CancelEvent.Reset();
             DHXform = new DHXProgressForm();
             receivedChars = null;
              
@@ -493,7 +501,7 @@ namespace ValdaTia
             DHXform.CancelEvent = CancelEvent;
             DHXform.Start();
             DHXform.ShowDialog(nw);
-            CompleteEvent.WaitOne();
+            CloseEvent.WaitOne();
             settingsAccepted = DHXform.SettingsAccepted;
 
             return Success;
@@ -650,8 +658,8 @@ namespace ValdaTia
                     TimeoutEvent.Set();
                 }
                 // CompleteEvent was reset above. It is set here by an 0x10 0x06 reply, and again
-                // below in every case, so the DHX method's final Set is what ends the caller's
-                // wait.
+                // below in every case; the caller's wait ends only on CloseEvent, after the DHX
+                // method's final Set.
                 WaitHandle.WaitAny(this.WaitHandles);
                 if (CancelEvent.WaitOne(0, false))
                 {

@@ -109,10 +109,16 @@ namespace ValdaTia.Tests
             return valdaTia.CheckDHXPortSettings(new List<byte[]> { BCC }, new List<string> { "DF1 Diagnostic Status" }, BCC, CRC);
         }
 
+        private bool Check(string protocol)
+        {
+            return protocol == "rtu" ? CheckMBX() : CheckDHX();
+        }
+
         [Fact]
         public void ModbusSearchFindsRtuDeviceAndLeavesThePortAtItsSettings()
         {
             Open("rtu", 9600, "Even", 11);
+            Assert.False(CheckDHX());
             Answer(DialogResult.Yes);
             Assert.True(CheckMBX());
             Assert.Equal(0, valdaTia.ModbusMode);
@@ -148,15 +154,22 @@ namespace ValdaTia.Tests
             Assert.Equal(new[] { '\x10', '\x06' }, valdaTia.ReceivedChars);
         }
 
-        [Fact]
-        public void CancelFromTheDialogEndsTheSearch()
+        /// <summary>
+        /// The crc device answers the first probe, so the cancel comes while it answers.
+        /// </summary>
+        [Theory]
+        [InlineData("rtu", 9600, "Even", 15)]
+        [InlineData("crc", 4800, "None", 21)]
+        public void CancelFromTheDialogEndsTheSearch(string protocol, int baud, string parity, int port)
         {
-            Open("rtu", 9600, "Even", 15);
+            Open(protocol, baud, parity, port);
             Answer(DialogResult.Yes);
             WhenShown(form => form is DHXProgressForm, form => ((Button)form.CancelButton).PerformClick());
-            Assert.False(CheckMBX());
+            Assert.False(Check(protocol));
             Assert.True(valdaTia.Cancel);
             Assert.False(asked);
+            Assert.True(Check(protocol));
+            Assert.False(valdaTia.Cancel);
         }
 
         [Fact]
@@ -178,6 +191,12 @@ namespace ValdaTia.Tests
             Assert.True(valdaTia.SerialPortOpen);
             valdaTia.CloseSerialPort();
             Assert.False(valdaTia.SerialPortOpen);
+            // Once the event source's thread has seen the port closed, reopen it and search.
+            Thread.Sleep(100);
+            valdaTia.OpenSerialPort();
+            SerialEventSource.Start(valdaTia);
+            Answer(DialogResult.Yes);
+            Assert.True(CheckMBX());
         }
 
         [Theory]
@@ -187,7 +206,7 @@ namespace ValdaTia.Tests
         {
             Open(protocol, 1200, "None", port);
             Answer(DialogResult.Yes);
-            Assert.False(protocol == "rtu" ? CheckMBX() : CheckDHX());
+            Assert.False(Check(protocol));
             Assert.False(asked);
             Assert.False(valdaTia.SettingsAccepted);
             Assert.False(valdaTia.Cancel);
