@@ -43,7 +43,7 @@ namespace ValdaTiaExample
             Console.WriteLine("Found: " + found + ", SettingsAccepted: " + valdaTia.SettingsAccepted + ", Cancel: " + valdaTia.Cancel);
             Console.WriteLine("BaudRate: " + valdaTia.BaudRate + ", Parity: " + valdaTia.Parity + ", Handshake: " + valdaTia.Handshake + ", DataBits: " + valdaTia.DataBits);
             Console.WriteLine(args[0] == "mbx" ? "ModbusMode: " + valdaTia.ModbusMode : "DHXErrorMode: " + valdaTia.DHXErrorMode);
-            Console.WriteLine("ReceivedChars: " + (valdaTia.ReceivedChars == null ? "none" : BitConverter.ToString(Encoding.ASCII.GetBytes(valdaTia.ReceivedChars))));
+            Console.WriteLine("ReceivedChars: " + (valdaTia.ReceivedChars == null ? "none" : BitConverter.ToString(Array.ConvertAll(valdaTia.ReceivedChars, c => (byte)c))));
             valdaTia.CloseSerialPort();
         }
     }

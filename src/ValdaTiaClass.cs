@@ -194,6 +194,8 @@ namespace ValdaTia
             serial.WriteTimeout = 50;
             serial.DtrEnable = true;
             serial.RtsEnable = true;
+            // Latin-1 reads each reply byte as the char of the same value, 0x80 to 0xFF included.
+            serial.Encoding = System.Text.Encoding.GetEncoding(28591);
             // Wraps the caller's raw window handle so it can be passed to ShowDialog as the owner
             // of the progress forms.
             nw = new MyNativeWindow(Parent);

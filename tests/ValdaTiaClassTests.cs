@@ -127,7 +127,7 @@ namespace ValdaTia.Tests
             Assert.Equal(8, valdaTia.DataBits);
             Assert.True(asked);
             Assert.True(valdaTia.SettingsAccepted);
-            Assert.Equal(RTU.Length, valdaTia.ReceivedChars.Length);
+            Assert.Equal(RTU, Array.ConvertAll(valdaTia.ReceivedChars, c => (byte)c));
         }
 
         [Fact]
