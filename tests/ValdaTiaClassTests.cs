@@ -118,6 +118,7 @@ namespace ValdaTia.Tests
         public void ModbusSearchFindsRtuDeviceAndLeavesThePortAtItsSettings()
         {
             Open("rtu", 9600, "Even", 11);
+            // A DHX search before it on the same object finds nothing and must not hold it back.
             Assert.False(CheckDHX());
             Answer(DialogResult.Yes);
             Assert.True(CheckMBX());
