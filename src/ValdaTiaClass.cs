@@ -164,7 +164,6 @@ namespace ValdaTia
 
         public ValdaTiaClass(int ComPort, int Baudrate, int DataBits, Handshake Handshake, Parity Parity, StopBits StopBits, int Timeout, IntPtr Parent)
         {
-            TimerCallback timerDelegate = new TimerCallback(Timeoutdelegate);
             timer = new System.Threading.Timer(Timeoutdelegate, null, System.Threading.Timeout.Infinite, 0);
             TimeoutEvent = new ManualResetEvent(false);
             CompleteEvent = new ManualResetEvent(false);
